@@ -28,9 +28,9 @@ class Launcher : Form {
     /// <summary>
     /// Used when HasGpu finds both GPU files; otherwise the Legacy executable is launched instead.
     /// </summary>
-    private const string Runner = @"runtime\ps2run.exe";
-    private const string Legacy = @"runtime\ps2run-cpu.exe";
-    private const string Card = @"saves\un5.ps2";
+    private const string Runner = "runtime/ps2run.exe";
+    private const string Legacy = "runtime/ps2run-cpu.exe";
+    private const string Card = "saves/un5.ps2";
     /// <summary>
     /// A card present before play, or a backup chosen for restore, must have exactly this length in
     /// bytes or the operation is refused.
@@ -153,7 +153,7 @@ class Launcher : Form {
     /// <summary>
     /// Decides both which executable LaunchInfo starts and whether the GPU checkbox stays usable.
     /// </summary>
-    bool HasGpu() { return File.Exists(Runner) && File.Exists(@"runtime\wgpu_native.dll"); }
+    bool HasGpu() { return File.Exists(Runner) && File.Exists("runtime/wgpu_native.dll"); }
     /// <summary>
     /// The first line beginning with "key=" wins, and the "=" keeps "pad" from matching "pad1=".
     /// For "scale=2" the result is "2".
@@ -217,7 +217,7 @@ class Launcher : Form {
         try { Inspect(path); iso = path;
             File.WriteAllText("iso.txt", path);
             discName.Text = Path.GetFileName(path);
-            play.Enabled = (HasGpu() || File.Exists(Legacy)) && File.Exists(@"runtime\SDL2.dll");
+            play.Enabled = (HasGpu() || File.Exists(Legacy)) && File.Exists("runtime/SDL2.dll");
             status.Text = play.Enabled ? "●   ISO verificada     /     Europa     /     " + Id : "Confira os arquivos da pasta runtime.";
             status.ForeColor = play.Enabled ? Mint : Amber;
         } catch (Exception ex) { discName.Text = "Selecione outra imagem de disco"; status.ForeColor = Amber; status.Text = ex.Message; }
@@ -368,8 +368,8 @@ class Launcher : Form {
     /// </summary>
     void RefreshCard() {
         backups.Items.Clear();
-        Directory.CreateDirectory(@"saves\backups");
-        string[] files = Directory.GetFiles(@"saves\backups", "*.ps2");
+        Directory.CreateDirectory("saves/backups");
+        string[] files = Directory.GetFiles("saves/backups", "*.ps2");
         Array.Sort(files); Array.Reverse(files);
         foreach (string f in files) backups.Items.Add(Path.GetFileName(f));
         cardInfo.Text = File.Exists(Card)
@@ -382,8 +382,8 @@ class Launcher : Form {
     /// </summary>
     void Backup() {
         if (!File.Exists(Card)) throw new IOException("O cartão ainda não foi criado.");
-        Directory.CreateDirectory(@"saves\backups");
-        File.Copy(Card, Path.Combine(@"saves\backups", DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff") + ".ps2"));
+        Directory.CreateDirectory("saves/backups");
+        File.Copy(Card, Path.Combine("saves/backups", DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff") + ".ps2"));
     }
     void SavesPage(Panel p) {
         TextAt(p, "Partidas salvas", 0, 0, 520, 47, 21, Color.White, true);
@@ -397,12 +397,12 @@ class Launcher : Form {
         Btn(p, "Restaurar", 193, 302, 180, 39, delegate {
             try {
                 if (backups.SelectedItem == null) throw new IOException("Selecione um backup na lista.");
-                string source = Path.Combine(@"saves\backups", backups.SelectedItem.ToString());
+                string source = Path.Combine("saves/backups", backups.SelectedItem.ToString());
                 if (new FileInfo(source).Length != CardSize) throw new IOException("Tamanho de cartão inválido.");
                 if (MessageBox.Show("Restaurar o cartão selecionado? O cartão atual será copiado antes da restauração.",
                     "Partidas salvas", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
                 if (File.Exists(Card)) Backup();
-                string temp = @"saves\un5.ps2.restore";
+                string temp = "saves/un5.ps2.restore";
                 File.Copy(source, temp, true);
                 if (File.Exists(Card)) File.Replace(temp, Card, null);
                 else File.Move(temp, Card);
@@ -451,7 +451,7 @@ class Launcher : Form {
     /// </summary>
     ProcessStartInfo LaunchInfo() {
         bool widescreen = aspect.SelectedIndex == 1;
-        if (widescreen && !File.Exists(@"runtime\wide.txt")) throw new IOException("Falta runtime\\wide.txt.");
+        if (widescreen && !File.Exists("runtime/wide.txt")) throw new IOException("Falta runtime\\wide.txt.");
         string args = "cache\\SLES_556.05 --disc \"" + iso + "\" --window --memcard saves\\un5.ps2" + (rate.SelectedIndex == 1 ? " --ntsc" : " --pal")
             + (widescreen ? " --widescreen --patches runtime\\wide.txt" : "")
             + (full.Checked ? " --fullscreen" : "");
@@ -472,7 +472,7 @@ class Launcher : Form {
             if (aniso.Checked) os["UN5_ANISO"] = "1";
             if (adapt.Checked) os["UN5_ADAPT"] = "1";
             if (pack.Checked) {
-                Directory.CreateDirectory(@"textures\dump");
+                Directory.CreateDirectory("textures/dump");
                 os["UN5_TEXTURES"] = "textures";
             }
         }
@@ -515,7 +515,7 @@ class Launcher : Form {
             Directory.CreateDirectory("saves");
             // The launch arguments point to this relative cache path, so it must be written before
             // the process starts.
-            File.WriteAllBytes(@"cache\SLES_556.05", elf);
+            File.WriteAllBytes("cache/SLES_556.05", elf);
             SaveOptions();
             if (File.Exists(Card)) {
                 if (new FileInfo(Card).Length != CardSize) throw new IOException("Cartão com tamanho inválido. Verifique seus backups.");
