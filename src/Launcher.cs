@@ -311,8 +311,8 @@ class Launcher : Form {
         for (int n = 0; n < 10; n++) choices.Add(n.ToString());
         string[] keys = Saved("keys", "").Split(',');
         for (int n = 0; n < 3; n++) {
-            Panel r = inputSets[n] = Put(p, new Panel { AutoScroll = true }, 0, 58, 568, 257);
-            r.Visible = n == 0;
+            Panel rows = inputSets[n] = Put(p, new Panel { AutoScroll = true }, 0, 58, 568, 257);
+            rows.Visible = n == 0;
             // The loop reads "pad1" for n = 1 and "pad2" for n = 2, matching the keys SaveOptions
             // writes; the value read for n = 0 is not used.
             string[] padValues = Saved("pad" + n, "").Split(' ');
@@ -321,14 +321,14 @@ class Launcher : Form {
                 // Two columns 274 px apart with rows 36 px apart; i = 5 lands at x = 274, y = 72.
                 int x = (i % 2) * 274, y = (i / 2) * 36;
                 if (n == 0) {
-                    TextAt(r, keylabels[i], x, y, 98, 27, 9, Muted, true);
+                    TextAt(rows, keylabels[i], x, y, 98, 27, 9, Muted, true);
                     int sel = choices.IndexOf(i < keys.Length ? keys[i] : "");
-                    keyBoxes[i] = Drop(r, x + 99, y, 159, choices.ToArray(), sel < 0 ? choices.IndexOf(defaults[i]) : sel);
+                    keyBoxes[i] = Drop(rows, x + 99, y, 159, choices.ToArray(), sel < 0 ? choices.IndexOf(defaults[i]) : sel);
                 } else {
-                    TextAt(r, padnames[i], x, y, 104, 27, 9, Muted, true);
+                    TextAt(rows, padnames[i], x, y, 104, 27, 9, Muted, true);
                     int sel;
                     if (i >= padValues.Length || !int.TryParse(padValues[i], out sel) || sel < 0 || sel > 13) sel = i;
-                    padBoxes[n-1][i] = Drop(r, x + 106, y, 154, padnames, sel);
+                    padBoxes[n-1][i] = Drop(rows, x + 106, y, 154, padnames, sel);
                 }
             }
         }
@@ -459,28 +459,28 @@ class Launcher : Form {
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
         // This starts as a copy of the launcher's own environment; removing the optional names
         // first keeps inherited values from reaching the child, so only options set below apply.
-        StringDictionary os = info.EnvironmentVariables;
-        os["PS2_GS"] = gpu.Checked ? "gpu" : "cpu";
-        os["PS2_INTERP"] = "1";
-        os["UN5_PAL_DISPLAY"] = "1";
-        os["PS2_SCALE"] = gpu.Checked ? (scale.SelectedIndex + 1).ToString() : "1";
-        os["UN5_HEIGHT"] = new[] { "720", "900", "1080", "1440" }[height.SelectedIndex];
-        foreach (string name in new[] { "UN5_PAUSE", "UN5_PAD2", "UN5_AA", "UN5_PAL60", "UN5_ANISO", "UN5_ADAPT", "UN5_TEXTURES", "UN5_TEST_PADS", "PS2_TEST_HIDDEN" }) os.Remove(name);
+        StringDictionary env = info.EnvironmentVariables;
+        env["PS2_GS"] = gpu.Checked ? "gpu" : "cpu";
+        env["PS2_INTERP"] = "1";
+        env["UN5_PAL_DISPLAY"] = "1";
+        env["PS2_SCALE"] = gpu.Checked ? (scale.SelectedIndex + 1).ToString() : "1";
+        env["UN5_HEIGHT"] = new[] { "720", "900", "1080", "1440" }[height.SelectedIndex];
+        foreach (string name in new[] { "UN5_PAUSE", "UN5_PAD2", "UN5_AA", "UN5_PAL60", "UN5_ANISO", "UN5_ADAPT", "UN5_TEXTURES", "UN5_TEST_PADS", "PS2_TEST_HIDDEN" }) env.Remove(name);
         if (gpu.Checked) {
-            if (rate.SelectedIndex == 2) os["UN5_PAL60"] = "1";
-            if (aa.Checked) os["UN5_AA"] = "1";
-            if (aniso.Checked) os["UN5_ANISO"] = "1";
-            if (adapt.Checked) os["UN5_ADAPT"] = "1";
+            if (rate.SelectedIndex == 2) env["UN5_PAL60"] = "1";
+            if (aa.Checked) env["UN5_AA"] = "1";
+            if (aniso.Checked) env["UN5_ANISO"] = "1";
+            if (adapt.Checked) env["UN5_ADAPT"] = "1";
             if (pack.Checked) {
                 Directory.CreateDirectory("textures/dump");
-                os["UN5_TEXTURES"] = "textures";
+                env["UN5_TEXTURES"] = "textures";
             }
         }
-        os["UN5_KEYS"] = Mapping(0);
-        os["UN5_PAD_A"] = Mapping(1);
-        os["UN5_PAD_B"] = Mapping(2);
-        if (pause.Checked) os["UN5_PAUSE"] = "1";
-        if (partner.Checked) os["UN5_PAD2"] = "1";
+        env["UN5_KEYS"] = Mapping(0);
+        env["UN5_PAD_A"] = Mapping(1);
+        env["UN5_PAD_B"] = Mapping(2);
+        if (pause.Checked) env["UN5_PAUSE"] = "1";
+        if (partner.Checked) env["UN5_PAD2"] = "1";
         return info;
     }
     int On(CheckBox box) { return box.Checked ? 1 : 0; }
@@ -526,13 +526,13 @@ class Launcher : Form {
             using (Process p = Process.Start(info)) {
                 Hide();
                 // Drain the error stream before waiting so a full pipe buffer cannot stall the emulator.
-                string an = await p.StandardError.ReadToEndAsync();
+                string errors = await p.StandardError.ReadToEndAsync();
                 // Once ReadToEndAsync completes the stream has closed; WaitForExit then makes sure
                 // ExitCode can be read.
                 p.WaitForExit();
-                File.WriteAllText("ultimo-jogo.log", an);
+                File.WriteAllText("ultimo-jogo.log", errors);
                 Show(); Diagnostics(); RefreshCard();
-                bool success = p.ExitCode == 0 && !an.Contains("missing code at") && !an.Contains("cannot write");
+                bool success = p.ExitCode == 0 && !errors.Contains("missing code at") && !errors.Contains("cannot write");
                 status.ForeColor = success ? Mint : Amber;
                 status.Text = success ? "●   Jogo encerrado     /     " + Id : "Falha na execução ou gravação. Veja Diagnóstico.";
             }
