@@ -316,7 +316,7 @@ class Launcher : Form {
             // The loop reads "pad1" for n = 1 and "pad2" for n = 2, matching the keys SaveOptions
             // writes; the value read for n = 0 is not used.
             string[] padValues = Saved("pad" + n, "").Split(' ');
-            int count = n == 0 ? 22 : 14;
+            int count = n == 0 ? keyBoxes.Length : padnames.Length;
             for (int i = 0; i < count; i++) {
                 // Two columns 274 px apart with rows 36 px apart; i = 5 lands at x = 274, y = 72.
                 int x = (i % 2) * 274, y = (i / 2) * 36;
@@ -327,7 +327,7 @@ class Launcher : Form {
                 } else {
                     TextAt(rows, padnames[i], x, y, 104, 27, 9, Muted, true);
                     int sel;
-                    if (i >= padValues.Length || !int.TryParse(padValues[i], out sel) || sel < 0 || sel > 13) sel = i;
+                    if (i >= padValues.Length || !int.TryParse(padValues[i], out sel) || sel < 0 || sel >= padnames.Length) sel = i;
                     padBoxes[n-1][i] = Drop(rows, x + 106, y, 154, padnames, sel);
                 }
             }
@@ -339,9 +339,9 @@ class Launcher : Form {
         // mapping in which row i selects choice i.
         Btn(p, "Restaurar mapeamento", 0, 365, 203, 38, delegate {
             if (port.SelectedIndex == 0) {
-                for (int i = 0; i < 22; i++) keyBoxes[i].SelectedItem = defaults[i];
+                for (int i = 0; i < keyBoxes.Length; i++) keyBoxes[i].SelectedItem = defaults[i];
             } else {
-                for (int i = 0; i < 14; i++) padBoxes[port.SelectedIndex - 1][i].SelectedIndex = i;
+                for (int i = 0; i < padnames.Length; i++) padBoxes[port.SelectedIndex - 1][i].SelectedIndex = i;
             }
         });
         TextAt(p, "F8   Pausa     •     F9   Suavização     •     F11   Tela cheia", 216, 360, 352, 48, 9, Muted);
@@ -452,7 +452,7 @@ class Launcher : Form {
     ProcessStartInfo LaunchInfo() {
         bool widescreen = aspect.SelectedIndex == 1;
         if (widescreen && !File.Exists("runtime/wide.txt")) throw new IOException("Falta runtime\\wide.txt.");
-        string args = "cache\\SLES_556.05 --disc \"" + iso + "\" --window --memcard saves\\un5.ps2" + (rate.SelectedIndex == 1 ? " --ntsc" : " --pal")
+        string args = "cache\\" + Id + " --disc \"" + iso + "\" --window --memcard saves\\un5.ps2" + (rate.SelectedIndex == 1 ? " --ntsc" : " --pal")
             + (widescreen ? " --widescreen --patches runtime\\wide.txt" : "")
             + (full.Checked ? " --fullscreen" : "");
         ProcessStartInfo info = new ProcessStartInfo(HasGpu() ? Runner : Legacy, args) {
@@ -515,7 +515,7 @@ class Launcher : Form {
             Directory.CreateDirectory("saves");
             // The launch arguments point to this relative cache path, so it must be written before
             // the process starts.
-            File.WriteAllBytes("cache/SLES_556.05", elf);
+            File.WriteAllBytes("cache/" + Id, elf);
             SaveOptions();
             if (File.Exists(Card)) {
                 if (new FileInfo(Card).Length != CardSize) throw new IOException("Cartão com tamanho inválido. Verifique seus backups.");
