@@ -409,7 +409,7 @@ class Launcher : Form {
                 RefreshCard();
             } catch (Exception ex) { MessageBox.Show(ex.Message); }
         });
-        Btn(p, "Abrir pasta", 386, 302, 179, 39, delegate { Process.Start("explorer.exe", "\"" + Path.GetFullPath(@"saves") + "\""); });
+        Btn(p, "Abrir pasta", 386, 302, 179, 39, delegate { Process.Start("explorer.exe", "\"" + Path.GetFullPath("saves") + "\""); });
         TextAt(p, "O launcher preserva uma cópia do último cartão antes de iniciar o jogo. Cada backup inclui todos os espaços de salvamento.",
             0, 352, 566, 62, 10, Muted);
     }
